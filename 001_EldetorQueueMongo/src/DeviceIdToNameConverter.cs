@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Data;
-using Alrora.Share.Entity;
+using Connexion.Share.Entity;
 
 namespace Eldetor.Queue.Mongo
 {

@@ -1,5 +1,5 @@
-using Alrora.Core;
-using Alrora.Share;
+using Connexion.Core;
+using Connexion.Share;
 using System;
 using System.ComponentModel;
 using System.Runtime.Serialization;

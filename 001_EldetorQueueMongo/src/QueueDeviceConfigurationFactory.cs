@@ -1,5 +1,5 @@
 using System.Reflection;
-using Alrora.Core;
+using Connexion.Core;
 using System.Windows.Media.Imaging;
 using System.Windows;
 using System.Collections.ObjectModel;
