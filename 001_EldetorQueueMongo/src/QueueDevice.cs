@@ -496,12 +496,12 @@ namespace Eldetor.Queue.Mongo
             {
                 query = Query.And(
                     query,
-                    request.SortOrder == ListSortDirection.Ascending
+                    request.SortOrder == SortOrder.Ascending
                         ? Query<MongoMessage>.GT(m => m.ObjectId, request.PagingId)
                         : Query<MongoMessage>.LT(m => m.ObjectId, request.PagingId));
             }
 
-            var sort = request.SortOrder == ListSortDirection.Ascending
+            var sort = request.SortOrder == SortOrder.Ascending
                 ? SortBy<MongoMessage>.Ascending(m => m.ObjectId)
                 : SortBy<MongoMessage>.Descending(m => m.ObjectId);
             

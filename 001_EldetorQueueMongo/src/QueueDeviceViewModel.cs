@@ -863,7 +863,7 @@ namespace Eldetor.Queue.Mongo
                 return;
             }
 
-            var message = dlg.MessageViewer.Message;
+            var message = ((IMessageViewer)dlg.MessageViewer).Message;
 
             //
             // Get the new message, create a new "MessageContext" from message and update
