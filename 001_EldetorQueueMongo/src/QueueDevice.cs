@@ -540,6 +540,14 @@ namespace Eldetor.Queue.Mongo
                     throw;
                 }
 
+                // Processing histories are loaded from their own collection, as for a message's
+                // detail.
+                if ((request.QueryOptions & QueryOptions.IncludeProcessingHistoryData) == QueryOptions.IncludeProcessingHistoryData)
+                {
+                    foreach (var message in rtn.Messages)
+                        message.ProcessingHistories.AddRange(await MongoQueue.ProcessingHistoryCollection.Find(Query<MongoProcessingHistory>.EQ(p => p.MessageObjectId, message.ObjectId)).ToListAsync().ConfigureAwait(false));
+                }
+
                 // The id of the last returned message is the cursor for the next page. An empty
                 // page leaves PagingId unset.
                 var lastMessage = rtn.Messages.LastOrDefault();
@@ -552,7 +560,7 @@ namespace Eldetor.Queue.Mongo
 
             // This shortcut applies only to the first page. On later pages a short page says
             // nothing about the total, so a count query is needed.
-            if (request.PagingId == ObjectId.Empty && rtn.Messages != null && rtn.Messages.Count < request.Count)
+            if (request.PagingId == ObjectId.Empty && (request.QueryOptions & QueryOptions.IncludeResults) == QueryOptions.IncludeResults && rtn.Messages.Count < request.Count)
                 rtn.TotalMatches = rtn.Messages.Count; // optimization when querying all messages, fewer were returned than we asked for (did not hit the limit)
             else if ((request.QueryOptions & QueryOptions.IncludeTotalCount) == QueryOptions.IncludeTotalCount)
             {
@@ -916,6 +924,26 @@ namespace Eldetor.Queue.Mongo
                 rtn = result.ModifiedCount;
             }
             return rtn;
+        }
+
+        /// <summary>
+        /// Copies every message that the request matches, oldest first, into the queue of the target
+        /// device in the same database, each as a new Queued message.
+        /// </summary>
+        public async Task CopyMessagesToQueueAsync(MongoMessageQueryRequest request, Guid targetDeviceKey)
+        {
+            var targetQueue = new MongoQueue(targetDeviceKey, Configuration);
+            var messages = await MongoQueue.MessageCollection.Find(BuildCommand(request)).Sort(SortBy<MongoMessage>.Ascending(m => m.ObjectId)).ToListAsync().ConfigureAwait(false);
+            foreach (var message in messages)
+            {
+                message.ObjectId = ObjectId.Empty;
+                message.QueueType = QueueType.Queued;
+                message.CreatedDateTime = DateTime.UtcNow;
+                message.ModifiedDateTime = null;
+                message.HasProcessingHistory = null;
+                await targetQueue.QueueMessage(message).ConfigureAwait(false);
+            }
+            targetQueue.Stop();
         }
 
         public async Task ManualQueueMessageAsync(IEnumerable<MongoMessage> messages)

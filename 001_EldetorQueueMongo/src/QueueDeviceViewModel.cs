@@ -147,14 +147,31 @@ namespace Eldetor.Queue.Mongo
             Serialization.RegisterConverter(new ObjectIdConverter());
         }
 
+        /// <summary>
+        /// Loads this device's retention from the host; while loading, the setter does not write it
+        /// back.
+        /// </summary>
         public void GetMessageRetention()
         {
+            m_IsSettingRetention = true;
+            try
+            {
+                InheritedMessageRetentionInDays = m_DeviceUIParams.InheritedMessageRetentionInDays;
+                MessageRetentionInDays = m_DeviceUIParams.MessageRetentionInDays;
+                IsDefaultMessageRetention = MessageRetentionInDays == null;
+            }
+            finally
+            {
+                m_IsSettingRetention = false;
+            }
         }
 
         public void SetMessageRetention()
         {
             try
             {
+                m_DeviceUIParams.MessageRetentionInDays = MessageRetentionInDays;
+                IsDefaultMessageRetention = MessageRetentionInDays == null;
             }
             catch (Exception ex)
             {
@@ -209,7 +226,7 @@ namespace Eldetor.Queue.Mongo
 
         private object LoadAttachment(string attachmentKey)
         {
-            return null;
+            return m_SelectedMessage == null ? null : m_SelectedMessage.Attachments[attachmentKey];
         }
 
         public QueueView QueueView
@@ -722,6 +739,7 @@ namespace Eldetor.Queue.Mongo
                 {
                     text.Append(m.SourceUri + "\t");
                 }
+                text.AppendLine();
             }
 
             if (text.Length > 0)
@@ -892,7 +910,7 @@ namespace Eldetor.Queue.Mongo
             // Important to set this as a re-queued message can potentially be edited.
             messageEntity.QueueType = QueueType.Rejected;
 
-            m_DeviceUIParams.OwnerChannel.QueueMessageAsync(DeviceEntity.DeviceKey, messageEntity);
+            m_DeviceUIParams.OwnerChannel.QueueMessageAsync(m_DeviceUIParams.DeviceKey, messageEntity);
         }
         public ICommand ReprocessSelectedCommand
         {
@@ -2081,6 +2099,14 @@ namespace Eldetor.Queue.Mongo
                 mqr.MessageIdentifier = QueryParameterMessageId;
             }
 
+            ObjectId dbKey;
+
+            // The DB key box names one stored message; text that is not an ObjectId is ignored.
+            if (!string.IsNullOrWhiteSpace(QueryParameterDBKey) && ObjectId.TryParse(QueryParameterDBKey.Trim(), out dbKey))
+            {
+                mqr.MessageId = dbKey;
+            }
+
             if (!string.IsNullOrWhiteSpace(QueryParameterMessageType))
             {
                 mqr.MessageType = QueryParameterMessageType.Trim();
@@ -3055,7 +3081,7 @@ namespace Eldetor.Queue.Mongo
 
                 await SetMessageAsync(m_SelectedMessage);
 
-                RaisePropertyChanged("SetSelectedMessage");
+                RaisePropertyChanged("SelectedMessage");
                 RaisePropertyChanged("ReprocessAllHeader");
             }
         }

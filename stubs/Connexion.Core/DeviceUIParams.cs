@@ -21,6 +21,11 @@ namespace Connexion.Core
         ClientChannelDeviceContext ClientChannelDeviceContext { get; }
         bool IsRunningWithElevatedPriviliges { get; }
 
+        /// <summary>This device's message retention in days; null when it inherits the host's default.</summary>
+        int? MessageRetentionInDays { get; set; }
+
+        int InheritedMessageRetentionInDays { get; }
+
         /// <summary>Calls the device method of that name; the task carries its result (null for a plain Task).</summary>
         Task<object> InvokeAsyncMethod(string methodName, params object[] args);
     }
@@ -28,6 +33,8 @@ namespace Connexion.Core
     /// <summary>The screen's link to a device in the same process.</summary>
     public class DeviceUIParams : IDeviceUIParams
     {
+        private static readonly Dictionary<Guid, int?> s_MessageRetention = new Dictionary<Guid, int?>();
+
         private readonly BaseDevice m_Device;
 
         public DeviceUIParams(BaseDevice device)
@@ -50,6 +57,27 @@ namespace Connexion.Core
         public ClientChannelDeviceContext ClientChannelDeviceContext { get; } = new ClientChannelDeviceContext();
 
         public bool IsRunningWithElevatedPriviliges { get; set; }
+
+        /// <summary>Kept by the host per device key.</summary>
+        public int? MessageRetentionInDays
+        {
+            get
+            {
+                lock (s_MessageRetention)
+                    return s_MessageRetention.TryGetValue(DeviceKey, out var days) ? days : null;
+            }
+            set
+            {
+                lock (s_MessageRetention)
+                    s_MessageRetention[DeviceKey] = value;
+            }
+        }
+
+        /// <summary>The host's default retention, which a device without its own retention inherits.</summary>
+        public int InheritedMessageRetentionInDays
+        {
+            get { return 30; }
+        }
 
         public async Task<object> InvokeAsyncMethod(string methodName, params object[] args)
         {

@@ -181,6 +181,48 @@ namespace Backend.Tests.Queue
         }
 
         [Fact]
+        public async Task QueryOptionsGiveTheCountAloneOrTheProcessingHistories()
+        {
+            Start();
+            m_Next.Fail = true;
+            await Post(m_Generation.GenerateExam());
+            await Dequeue();
+            await Post(m_Generation.GenerateExam());
+            m_Device.Stop();
+
+            var count = await m_Device.QueryMessagesAsync(new MongoMessageQueryRequest { Count = 100, QueryOptions = QueryOptions.IncludeTotalCount });
+            Assert.Empty(count.Messages);
+            Assert.Equal(2, count.TotalMatches);
+            var messages = await Query(new MongoMessageQueryRequest { QueryOptions = QueryOptions.IncludeResults | QueryOptions.IncludeProcessingHistoryData });
+            Assert.Equal(QueueType.Error, messages[0].ProcessingHistories.Single().ExecutionHistory.Single().Status);
+            Assert.Empty(messages[1].ProcessingHistories);
+            Assert.Empty((await Query(new MongoMessageQueryRequest())).SelectMany(m => m.ProcessingHistories));
+        }
+
+        [Fact]
+        public async Task CopyingAQueryPutsQueuedCopiesInTheTargetQueue()
+        {
+            Start();
+            await Post(m_Generation.GenerateExam());
+            await Post(m_Generation.GenerateExam());
+            m_Device.Stop();
+            var originals = await Query(new MongoMessageQueryRequest { QueryOptions = QueryOptions.IncludeMessageData });
+            await m_Device.ChangeMessageStatusAsync(new[] { originals[1].ObjectId }, QueueType.Error);
+            var target = new QueueDevice();
+            new MessageChannel("target").AddDevice(target);
+            target.Load(Serialization.Serialize(m_Device.Configuration));
+
+            await new DeviceUIParams(m_Device).InvokeAsyncMethod("CopyMessagesToQueueAsync", new MongoMessageQueryRequest { QueueType = QueueType.Error }, target.DeviceKey);
+
+            var copy = (await target.QueryMessagesAsync(new MongoMessageQueryRequest { Count = 10, QueryOptions = QueryOptions.IncludeMessageData })).Messages.Single();
+            Assert.NotEqual(originals[1].ObjectId, copy.ObjectId);
+            Assert.Equal(QueueType.Queued, copy.QueueType);
+            Assert.Equal(originals[1].Data, copy.Data);
+            Assert.Equal(originals[1].MessageIdentifier, copy.MessageIdentifier);
+            Assert.Equal(2, (await Query(new MongoMessageQueryRequest())).Count);
+        }
+
+        [Fact]
         public async Task MessageDetailCarriesTheProcessingHistories()
         {
             Start();
