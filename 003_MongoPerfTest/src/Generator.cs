@@ -56,6 +56,8 @@ namespace MongoPerfTest
 
 
             var channel = new MessageChannel(Guid.NewGuid().ToString("N"));
+            m_MessageChannel = channel.AddDevice(this);
+            _data.Load();
         }
 
         private void SetEpisodeData()

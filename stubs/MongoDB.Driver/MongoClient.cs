@@ -3,6 +3,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using MongoDB.Bson;
 using MongoDB.Bson.Serialization;
@@ -11,6 +12,13 @@ namespace MongoDB.Driver
 {
     public class MongoClient
     {
+        /// <summary>
+        /// Runs the server's side of each call on the thread pool, queued behind the work already waiting (not on the
+        /// calling thread's own queue, where a busy caller would keep others waiting), so that every call completes
+        /// later and in turn, as a server round trip does.
+        /// </summary>
+        internal static readonly TaskFactory s_RoundTrips = new TaskFactory(CancellationToken.None, TaskCreationOptions.PreferFairness, TaskContinuationOptions.None, TaskScheduler.Default);
+
         private static readonly ConcurrentDictionary<string, List<BsonDocument>> s_Collections = new ConcurrentDictionary<string, List<BsonDocument>>();
         private readonly string m_Server;
 
@@ -44,10 +52,12 @@ namespace MongoDB.Driver
 
             public Task DropCollectionAsync(string name)
             {
-                if (s_Collections.TryGetValue(m_Path + "." + name, out var documents))
-                    lock (documents)
-                        documents.Clear();
-                return Task.CompletedTask;
+                return s_RoundTrips.StartNew(() =>
+                {
+                    if (s_Collections.TryGetValue(m_Path + "." + name, out var documents))
+                        lock (documents)
+                            documents.Clear();
+                });
             }
         }
     }
@@ -149,8 +159,11 @@ namespace MongoDB.Driver
         public Task<long> CountAsync(object filter)
         {
             var query = filter.ToBsonDocument();
-            lock (m_Documents)
-                return Task.FromResult((long)m_Documents.Count(d => Server.Matches(d, query)));
+            return MongoClient.s_RoundTrips.StartNew(() =>
+            {
+                lock (m_Documents)
+                    return (long)m_Documents.Count(d => Server.Matches(d, query));
+            });
         }
 
         /// <summary>
@@ -166,27 +179,30 @@ namespace MongoDB.Driver
                     id.Setter(document, ObjectId.GenerateNewId());
                 added.Add(document.ToBsonDocument());
             }
-            lock (m_Documents)
-                m_Documents.AddRange(added);
-            return Task.CompletedTask;
+            return MongoClient.s_RoundTrips.StartNew(() =>
+            {
+                lock (m_Documents)
+                    m_Documents.AddRange(added);
+            });
         }
 
         public Task DeleteManyAsync(object filter)
         {
-            Write(filter, null, true);
-            return Task.CompletedTask;
+            return MongoClient.s_RoundTrips.StartNew(() => Write(filter, null, true));
         }
 
         public Task<UpdateResult> UpdateManyAsync(object filter, object update)
         {
-            return Task.FromResult(new UpdateResult { ModifiedCount = Write(filter, update, true) });
+            return MongoClient.s_RoundTrips.StartNew(() => new UpdateResult { ModifiedCount = Write(filter, update, true) });
         }
 
         public Task BulkWriteAsync(IEnumerable<WriteModel<T>> requests, BulkWriteOptions options)
         {
-            foreach (var request in requests)
-                Write(request.m_Filter, request.m_Update, request.m_Many);
-            return Task.CompletedTask;
+            return MongoClient.s_RoundTrips.StartNew(() =>
+            {
+                foreach (var request in requests)
+                    Write(request.m_Filter, request.m_Update, request.m_Many);
+            });
         }
 
         /// <summary>
@@ -267,17 +283,17 @@ namespace MongoDB.Driver
 
         public Task<List<TProjection>> ToListAsync()
         {
-            return Task.FromResult(m_Collection.Read<TProjection>(m_Filter, m_Sort, m_Projection, m_Skip, m_Limit));
+            return MongoClient.s_RoundTrips.StartNew(() => m_Collection.Read<TProjection>(m_Filter, m_Sort, m_Projection, m_Skip, m_Limit));
         }
 
         public Task<TProjection> FirstOrDefaultAsync()
         {
-            return Task.FromResult(m_Collection.Read<TProjection>(m_Filter, m_Sort, m_Projection, m_Skip, 1).FirstOrDefault());
+            return MongoClient.s_RoundTrips.StartNew(() => m_Collection.Read<TProjection>(m_Filter, m_Sort, m_Projection, m_Skip, 1).FirstOrDefault());
         }
 
         public Task<TProjection> FirstAsync()
         {
-            return Task.FromResult(m_Collection.Read<TProjection>(m_Filter, m_Sort, m_Projection, m_Skip, 1).First());
+            return MongoClient.s_RoundTrips.StartNew(() => m_Collection.Read<TProjection>(m_Filter, m_Sort, m_Projection, m_Skip, 1).First());
         }
     }
 }
