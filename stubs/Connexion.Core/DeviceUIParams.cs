@@ -2,6 +2,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Threading.Tasks;
 using Connexion.Core;
 using Connexion.Core.Interface;
@@ -25,6 +26,11 @@ namespace Connexion.Core
         int? MessageRetentionInDays { get; set; }
 
         int InheritedMessageRetentionInDays { get; }
+
+        /// <summary>The devices and the channels that the host holds, for naming a device key on screen.</summary>
+        IEnumerable<Share.Entity.Device> Devices { get; }
+
+        IEnumerable<Share.Entity.Channel> Channels { get; }
 
         /// <summary>Calls the device method of that name; the task carries its result (null for a plain Task).</summary>
         Task<object> InvokeAsyncMethod(string methodName, params object[] args);
@@ -77,6 +83,23 @@ namespace Connexion.Core
         public int InheritedMessageRetentionInDays
         {
             get { return 30; }
+        }
+
+        /// <summary>The devices on this device's channel.</summary>
+        public IEnumerable<Share.Entity.Device> Devices
+        {
+            get { return Channels.SelectMany(c => c.Devices); }
+        }
+
+        /// <summary>This device's channel with its devices; none when the device is on no channel.</summary>
+        public IEnumerable<Share.Entity.Channel> Channels
+        {
+            get
+            {
+                var channel = m_Device.MessageChannel?.MessageChannel;
+                if (channel == null) return new Share.Entity.Channel[0];
+                return new[] { new Share.Entity.Channel { Name = channel.Name, Devices = channel.m_Devices.Select(p => p.DeviceEntity).ToList() } };
+            }
         }
 
         public async Task<object> InvokeAsyncMethod(string methodName, params object[] args)

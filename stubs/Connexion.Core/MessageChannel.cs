@@ -13,7 +13,7 @@ namespace Connexion.Core
     {
         public const string AfterDeviceProcessMessageTopic = "topic://MessageChannel/AfterDeviceProcessMessage";
 
-        private readonly List<MessageChannelDevice> m_Devices = new List<MessageChannelDevice>();
+        internal readonly List<MessageChannelDevice> m_Devices = new List<MessageChannelDevice>();
 
         public MessageChannel(string name)
         {
