@@ -121,6 +121,21 @@ namespace Eldetor.Queue.Mongo
             }
         }
 
+        /// <summary>
+        /// The order of ProcessingHistory; a change tells the history grid to read ProcessingHistory again.
+        /// </summary>
+        [BsonIgnore]
+        public override bool ProcessingHistorySortAsc
+        {
+            get { return base.ProcessingHistorySortAsc; }
+            set
+            {
+                if (base.ProcessingHistorySortAsc == value) return;
+                base.ProcessingHistorySortAsc = value;
+                RaisePropertyChanged("ProcessingHistory");
+            }
+        }
+
         [BsonIgnore]
         public MongoDeviceHistory SelectedProcessingHistory
         {

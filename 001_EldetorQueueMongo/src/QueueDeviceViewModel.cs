@@ -623,7 +623,7 @@ namespace Eldetor.Queue.Mongo
             {
                 StringBuilder text = new StringBuilder();
 
-                foreach (var dh in ((Message)SelectedMessage).ProcessingHistory)
+                foreach (var dh in ((MongoMessage)SelectedMessage).ProcessingHistory)
                 {
                     text.AppendFormat("Run # {0}\r\n", dh.Grouping);
 
@@ -733,7 +733,7 @@ namespace Eldetor.Queue.Mongo
                 }
                 if (Config.ShowKeywordsColumn)
                 {
-                    text.Append(m.Keywords + "\t");
+                    text.Append(((Message)m).Keywords + "\t");
                 }
                 if (Config.ShowSourceUriColumn)
                 {
@@ -1555,15 +1555,16 @@ namespace Eldetor.Queue.Mongo
             {
                 m_IsExportOrCopyInProgress = true;
 
-                // Selected messages are identified by MessageId for this copy.
-                var ids = SelectedMessages.Cast<Message>().Select(msg => msg.MessageId).ToList();
+                // Selected messages are identified by ObjectId; the device copies each by a request for its id.
+                var ids = SelectedMessages.Select(msg => msg.ObjectId).ToList();
 
                 var proxy = ServiceProvider.GetInstance<IProxyHost>();
 
                 if (proxy != null)
                 {
                     NotifyText = "Copying Messages...";
-                    await proxy.CopyMessagesToQueueAsync(m_DeviceUIParams.DeviceKey, ids, info.Key);
+                    foreach (var id in ids)
+                        await (Task<object>)m_DeviceUIParams.InvokeAsyncMethod("CopyMessagesToQueueAsync", new MongoMessageQueryRequest { MessageId = id }, info.Key);
                 }
             }
             catch (Exception ex)
@@ -2516,12 +2517,12 @@ namespace Eldetor.Queue.Mongo
                     }
                     else
                     {
-                        var dataQuery = (Messages.Cast<Message>());
+                        var dataQuery = (Messages.Cast<MongoMessage>());
 
-                        // Matches against the invariant-culture text of MessageId.
+                        // Matches against the text of the row's ObjectId (its DB key).
                         var qList = dataQuery
-                            .Where(m => m.MessageId.ToString(CultureInfo.InvariantCulture).IndexOf(QueryParameterDBKey, StringComparison.InvariantCultureIgnoreCase) >= 0)
-                            .Select(m => m.MessageId.ToString(CultureInfo.InvariantCulture)).Distinct().OrderBy(m => m).ToList();
+                            .Where(m => m.ObjectId.ToString().IndexOf(QueryParameterDBKey, StringComparison.InvariantCultureIgnoreCase) >= 0)
+                            .Select(m => m.ObjectId.ToString()).Distinct().OrderBy(m => m).ToList();
                         QueueData_DbKey = qList.Count == 1 ? null : qList;
                     }
                 }

@@ -142,7 +142,6 @@ namespace Connexion.Device
 
     public interface IProxyHost
     {
-        Task CopyMessagesToQueueAsync(Guid sourceDeviceKey, List<long> messageIds, Guid targetDeviceKey);
         void ShowHistoricalMessageCountDialog(Guid deviceKey);
     }
 

@@ -201,6 +201,6 @@ namespace Connexion.Queue.Entity
 
         public List<DeviceHistory> ProcessingHistory { get; set; } = new List<DeviceHistory>();
 
-        public bool ProcessingHistorySortAsc { get; set; }
+        public virtual bool ProcessingHistorySortAsc { get; set; }
     }
 }

@@ -244,6 +244,24 @@ namespace Backend.Tests.Queue
         }
 
         [Fact]
+        public void FlippingTheHistoryOrderThroughTheEngineMessageTellsTheGridAndReversesTheHistory()
+        {
+            var earlier = new MongoDeviceHistory { DateTime = DateTime.UtcNow.AddMinutes(-1) };
+            var later = new MongoDeviceHistory { DateTime = DateTime.UtcNow };
+            var message = new MongoMessage();
+            message.ProcessingHistories.Add(new MongoProcessingHistory { ExecutionHistory = new List<MongoDeviceHistory> { earlier, later } });
+            var changed = new List<string>();
+            message.PropertyChanged += (o, e) => changed.Add(e.PropertyName);
+            Assert.Equal(new[] { later, earlier }, message.ProcessingHistory);
+
+            // The view model flips the flag on its selected messages as the engine's Message.
+            ((Connexion.Queue.Entity.Message)message).ProcessingHistorySortAsc = true;
+
+            Assert.Equal(new[] { "ProcessingHistory" }, changed);
+            Assert.Equal(new[] { earlier, later }, message.ProcessingHistory);
+        }
+
+        [Fact]
         public async Task PurgesRemoveAllByAgeByStatusOrByList()
         {
             Start();
