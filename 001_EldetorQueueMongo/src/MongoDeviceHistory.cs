@@ -70,7 +70,7 @@ namespace Eldetor.Queue.Mongo
         [BsonIgnore]
         public string MessageType
         {
-            get { return OutboundObject.GetType().Name; }
+            get { return OutboundObject == null ? null : OutboundObject.GetType().Name; }
         }
 
         [BsonIgnore]
@@ -117,13 +117,13 @@ namespace Eldetor.Queue.Mongo
         {
             // Without a source message there is nothing to diff against, so the stored object is
             // used as is.
-            if (SourceMessage == null) return OutboundMessage.Object;
+            if (SourceMessage == null) return OutboundMessage == null ? null : OutboundMessage.Object;
             // reconstruct the starting object from a previous serialized object assigned as Object;
             object outboundObject = SourceMessage.Object;
             var diffInfoTypeName = typeof(DiffInfo).FullName;
             // Replays only the steps in this step's group, in time order, until this step is
             // reached.
-            foreach (var deviceHistory in SourceMessage.ProcessingHistory.Where(p => p.Grouping == Grouping).OrderBy(p=>p.ExecutionDateTimeUTC))
+            foreach (var deviceHistory in SourceMessage.ProcessingHistory.Where(p => p.Grouping == Grouping).OrderBy(p=>p.DateTime))
             {
                 if (deviceHistory.OutboundMessage == null) continue;
                 // A full object resets the chain; a DiffInfo is applied on top of the object built

@@ -76,10 +76,8 @@ namespace Eldetor.Queue.Mongo
 
         public IMessageAttachment Add(string path, byte[] data, bool shouldCompress)
         {
-            // The shouldCompress argument has no effect in this overload; every entry added here
-            // gets BestCompression.
             var entry = ZipFile.UpdateEntry(path, data);
-            entry.CompressionLevel = CompressionLevel.BestCompression;
+            entry.CompressionLevel = shouldCompress ? CompressionLevel.BestCompression : CompressionLevel.None;
             m_SaveHasBeenCalled = false;
             HasUpdates = true;
             return new MessageAttachment(entry);
@@ -160,6 +158,8 @@ namespace Eldetor.Queue.Mongo
                     entry.CompressionLevel = attachment.Compressed ? CompressionLevel.BestCompression : CompressionLevel.None;
                 }
             }
+            m_SaveHasBeenCalled = false;
+            HasUpdates = true;
         }
 
         public bool Remove(string path)

@@ -215,7 +215,15 @@ namespace Eldetor.Queue.Mongo
                 var context = (MessageContext) args.MessageContext;
                 if (!context.Canceled)
                 {
-                    var rtn = await MongoQueue.StoreResults(context, new MongoMessage(), ShouldStoreProcessingHistory(context)).ConfigureAwait(false);
+                    // Nothing awaits this handler, so a failure to store is logged here.
+                    try
+                    {
+                        var rtn = await MongoQueue.StoreResults(context, new MongoMessage(), ShouldStoreProcessingHistory(context)).ConfigureAwait(false);
+                    }
+                    catch (Exception ex)
+                    {
+                        Logger.ErrorFormat(5676, "Failed to store results: {0}", ex);
+                    }
                 }
             }
         }
@@ -266,6 +274,10 @@ namespace Eldetor.Queue.Mongo
         private void ConfigureThrottling(DateTime localNow)
         {
             var now                   = localNow.Date;
+            // Before the end time of a window that spans midnight, the window is the one that
+            // began the previous day.
+            if (Configuration.IntraMessageDelayEndTime <= Configuration.IntraMessageDelayStartTime && localNow.TimeOfDay < Configuration.IntraMessageDelayEndTime)
+                now = now.AddDays(-1);
             m_StartIntraMessageDelay  = now + Configuration.IntraMessageDelayStartTime;
             // A start time later than the end time means the window spans midnight. Example: a
             // start of 22:00 and an end of 06:00 give today 22:00 up to tomorrow 06:00.
@@ -281,9 +293,8 @@ namespace Eldetor.Queue.Mongo
             if (!Configuration.ScheduleThrottling)
                 return false;
 
-            // The window is rebuilt once the date changes. After midnight, the rebuilt window for
-            // the new day starts that evening. The early-morning part of an overnight window
-            // belongs to the previous day's window and is no longer checked.
+            // The window is rebuilt once the date changes. In the early morning, an overnight
+            // window is rebuilt as the one that began the previous evening.
             if (m_StartIntraMessageDelay.Date != localNow.Date)
                 ConfigureThrottling(localNow);
 
@@ -336,7 +347,6 @@ namespace Eldetor.Queue.Mongo
                         }
 
                         var messagesProcessed = await MongoQueue.DequeueMessages(OnDequeueMessage, m_CancellationTokenSource.Token).ConfigureAwait(false);
-                        m_QueueErrorTracker.UpdateLastMessageProcessed(DateTime.UtcNow);
                         // An empty dequeue ends the pass and waits the empty-queue sleep time
                         // before polling again.
                         if (messagesProcessed == 0)
@@ -346,6 +356,10 @@ namespace Eldetor.Queue.Mongo
                             break;
                         }
 
+                        m_QueueErrorTracker.UpdateLastMessageProcessed(DateTime.UtcNow);
+                        // The throttle's intra-message delay is waited before the next batch.
+                        if (sleepTime > 0)
+                            await Task.Delay(sleepTime, m_CancellationTokenSource.Token).ConfigureAwait(false);
                         // if we find work reset the timer.
                         sleepTime = 0;
 
@@ -663,7 +677,7 @@ namespace Eldetor.Queue.Mongo
         /// </summary>
         private static string GetOrQuery(string query)
         {
-            if (query.StartsWith("\"") && query.EndsWith("\""))
+            if (query.Length > 1 && query.StartsWith("\"") && query.EndsWith("\""))
                 return Regex.Escape(query.Substring(1, query.Length - 2));
 
             var builder = new StringBuilder();
@@ -797,6 +811,9 @@ namespace Eldetor.Queue.Mongo
                 // Every delete repeats the caller's filter and is bounded inclusively by its
                 // range, so ranges only split the work. They never widen what matches.
                 var deletes = new[] {new DeleteManyModel<MongoMessage>(Query.And(query, Query<MongoMessage>.GTE(m => m.ObjectId, i.Item1), Query<MongoMessage>.LTE(m => m.ObjectId, i.Item2))) };
+                // The processing histories of the range's messages are deleted with them.
+                var ids = await MongoQueue.MessageCollection.Find(Query.And(query, Query<MongoMessage>.GTE(m => m.ObjectId, i.Item1), Query<MongoMessage>.LTE(m => m.ObjectId, i.Item2))).Projection<MongoMessage>(Fields<MongoMessage>.Include(m => m.ObjectId)).ToListAsync().ConfigureAwait(false);
+                tasks.Add(MongoQueue.ProcessingHistoryCollection.DeleteManyAsync(Query<MongoProcessingHistory>.In(p => p.MessageObjectId, ids.Select(m => m.ObjectId))));
                 // All range deletes run concurrently and unordered. One failing range does not
                 // stop the others, and the failure surfaces from Task.WhenAll.
                 tasks.Add(MongoQueue.MessageCollection.BulkWriteAsync(deletes, new BulkWriteOptions {IsOrdered = false}));

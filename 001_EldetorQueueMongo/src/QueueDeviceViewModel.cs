@@ -819,8 +819,6 @@ namespace Eldetor.Queue.Mongo
                     // Sends whatever remains after the loop, including after a cancel.
                     await StoreMessageAsync(list);
                     OperationStatusText = string.Empty;
-                    // The dialog's streams are closed only after every batch has been stored.
-                    dlg.CloseStreams();
                 }
                 else if (dlg.Message != null)
                 {
@@ -841,6 +839,8 @@ namespace Eldetor.Queue.Mongo
             finally
             {
                 Mouse.OverrideCursor = null;
+                // The dialog's streams are closed once storing has ended, stored or failed.
+                dlg.CloseStreams();
             }
         }
 
@@ -2734,12 +2734,12 @@ namespace Eldetor.Queue.Mongo
                         if (queryRequestInfo.PagingId != ObjectId.Empty && queryResponse.Messages.Count == 0)
                         {
                             // A continued request that returned no rows has run past the end. The
-                            // cursor is rewound to the one that produced the previous page and the
-                            // index steps back one, so the entry stored below replaces that page.
-                            // This needs the page two back from the current index to be in the
-                            // history.
-                            queryRequestInfo.PagingId = m_QueryHistory.First(q => q.queryPage == m_QueryPage - 2).queryResponse.PagingId;
+                            // cursor is rewound to the one that produced the previous page (the
+                            // empty cursor for the first page), the index steps back one and that
+                            // page is fetched again, so the entry stored below replaces it.
+                            queryRequestInfo.PagingId = m_QueryHistory.Where(q => q.queryPage == m_QueryPage - 2).Select(q => q.queryResponse.PagingId).FirstOrDefault();
                             m_QueryPage--;
+                            queryResponse = await (Task<object>)m_DeviceUIParams.InvokeAsyncMethod("QueryMessagesAsync", queryRequestInfo) as MongoMessageQueryResponse;
                         }
 
                         queryInfoHolder = m_QueryHistory.FirstOrDefault(q => q.queryPage == m_QueryPage);

@@ -246,7 +246,8 @@ namespace Eldetor.Queue.Mongo
                     {
                         // The file is opened read-only with FileShare.Read, so a file another
                         // process is writing to raises an IOException and the load stops with
-                        // "File in use."
+                        // "File in use." A stream left open by an earlier load is closed first.
+                        CloseStreams();
                         m_StreamSource = new StreamSource(ofd.FileName, new FileStream(ofd.FileName, FileMode.Open, FileAccess.Read, FileShare.Read));
                         m_StreamSource.Load(null, false, int.MaxValue);
                         m_Messages = m_StreamSource.Messages;
@@ -270,9 +271,7 @@ namespace Eldetor.Queue.Mongo
 
                     // if file size > 10MB throw error
                     var fi = new FileInfo(ofd.FileName);
-                    // Integer division drops the fraction, so a file just under 11MB (for example
-                    // 11,000,000 bytes) still passes the check.
-                    if (fi.Length/1048576 > 10)
+                    if (fi.Length > 10 * 1048576)
                         throw new Exception("File larger than 10MB!");
 
                     // try to load as file

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using Connexion.Core;
@@ -87,6 +88,13 @@ namespace Backend.Tests.Queue
             Assert.Equal(message.MSH.MessageControlID_10.Value, stored.MessageIdentifier);
             Assert.Equal("alpha", stored.Keywords.Last().Value);
             Assert.Equal("attached text", new StreamReader(stored.Attachments["note.txt"].GetStream()).ReadToEnd());
+
+            // Attachments imported next to the stored ones are written by the next Save.
+            var more = new MessageAttachmentCollection();
+            more.Add("more.txt", "more text");
+            stored.Attachments.Import(more);
+            stored.Attachments.Save();
+            Assert.Equal(2, new MongoMessage { AttachmentBytes = stored.AttachmentBytes }.Attachments.Count);
         }
 
         [Fact]
@@ -238,6 +246,7 @@ namespace Backend.Tests.Queue
             Assert.Equal(m_Next.DeviceKey, history.DeviceKey);
             Assert.Equal(QueueType.Error, history.Status);
             Assert.Contains("next device failed", history.Events.Single().Message);
+            Assert.Null(history.MessageType);
             Assert.Same(detail, detail.ProcessingHistory.Single().SourceMessage);
             Assert.Null(await m_Device.GetMessageDetailAsync(ObjectId.GenerateNewId()));
             m_Device.Stop();
@@ -259,6 +268,21 @@ namespace Backend.Tests.Queue
 
             Assert.Equal(new[] { "ProcessingHistory" }, changed);
             Assert.Equal(new[] { earlier, later }, message.ProcessingHistory);
+        }
+
+        [Fact]
+        public void ScheduledThrottlingHoldsInTheEarlyMorningPartOfAnOvernightWindow()
+        {
+            m_Device.Load(Serialization.Serialize(new QueueDeviceConfiguration { MongoDatabaseName = "test" + Guid.NewGuid().ToString("N"), ScheduleThrottling = true, ScheduledQueueDisabled = true, IntraMessageDelayStartTime = TimeSpan.FromHours(22), IntraMessageDelayEndTime = TimeSpan.FromHours(6) }));
+            var method = typeof(QueueDevice).GetMethod("GetCurrentSleepTime", BindingFlags.NonPublic | BindingFlags.Instance);
+            Func<DateTime, bool> disabled = localNow => (bool)method.Invoke(m_Device, new object[] { localNow, 0 });
+            var day = new DateTime(2026, 3, 10);
+
+            Assert.True(disabled(day.AddHours(3)));
+            Assert.False(disabled(day.AddHours(12)));
+            Assert.True(disabled(day.AddHours(23)));
+            Assert.True(disabled(day.AddDays(1).AddHours(1)));
+            Assert.False(disabled(day.AddDays(1).AddHours(7)));
         }
 
         [Fact]
