@@ -69,9 +69,10 @@ namespace VelreVan.DataGeneration
 
         public HL7Message GenerateResult()
         {
-            // Appends preliminary OBX text lines to the exam message, so the result keeps the
-            // order's status values.
+            // Turns the exam message into a result and appends preliminary OBX text lines, so the
+            // result keeps the order's status values.
             HL7Message message = GenerateExam();
+            UpdateMsh(message, "ORU^R01");
             AddResult(message);
 
             return message;

@@ -47,6 +47,7 @@ namespace Backend.Tests.DataGeneration
             OBR obr = message.Segments.FirstOrDefault<OBR>();
             List<OBX> observations = message.Segments.OfType<OBX>().ToList();
 
+            Assert.Equal("ORU^R01", message.MSH.MessageType_09.ToString());
             foreach (Element ndl in new Element[] { obr.PrincipalResultInterpreter_32, obr.AssistantResultInterpreter_33, obr.Transcriptionist_35 })
             {
                 Assert.Matches(@"^\d{3}-\d{2}-\d{4}&\w+&\w+&\w+&MD&DR$", ndl.ToString());
