@@ -93,12 +93,10 @@ namespace MongoPerfTest
         {
             MSH msh = message.MSH;
             msh.MessageType_09.Set(messageType);
-            // "hh" is the 12-hour clock, so morning and afternoon times of the same day produce
-            // identical strings.
-            msh.DateTimeOfMessage_07.Value = _eventDateTime.ToString("yyyyMMddhhmmss.ff");
+            msh.DateTimeOfMessage_07.Value = _eventDateTime.ToString("yyyyMMddHHmmss.ff");
             // Control ID combines the event time with the counter padded to five digits; counters
             // above 99999 print longer.
-            msh.MessageControlID_10.Value = string.Format("IHS-{0}.{1:D5}", _eventDateTime.ToString("yyyyMMddhhmmss"),
+            msh.MessageControlID_10.Value = string.Format("IHS-{0}.{1:D5}", _eventDateTime.ToString("yyyyMMddHHmmss"),
                 _counter);
         }
         private void AddPid(HL7Message message)
@@ -135,7 +133,7 @@ namespace MongoPerfTest
             SetXcnFromPerson(pv1.ReferringDoctor_08.First, _referringPhysician);
             pv1.AdmitSource_14.Value = _data.GetRandomInt(1, 9).ToString();
             pv1.PatientType_18.Value = _data.GetRandomValue(_pv1_18);
-            pv1.AdmitDateTime_44.Value = _eventDateTime.ToString("yyyyMMddhhmmss");
+            pv1.AdmitDateTime_44.Value = _eventDateTime.ToString("yyyyMMddHHmmss");
         }
         private void AddNk1(HL7Message message)
         {
@@ -211,7 +209,7 @@ namespace MongoPerfTest
             // "110601120000.7".
             orc.PlacerOrderNumber_02.Set(_eventDateTime.ToString("yMMddhhmmss") + "." + _counter.ToString());
             orc.OrderStatus_05.Value = "SC";
-            orc.DateTimeOfTransaction_09.Value = _eventDateTime.ToString("yyyyMMddhhmmss");
+            orc.DateTimeOfTransaction_09.Value = _eventDateTime.ToString("yyyyMMddHHmmss");
             SetXcnFromPerson(orc.EnteredBy_10.First, _technician);
             SetXcnFromPerson(orc.OrderingProvider_12.First, _orderingProvider);
 

@@ -38,10 +38,10 @@ namespace MongoPerfTest
         {
             // Cancelling first lets the sending loops see the request before their queues are
             // stopped and removed.
-            _cts.Cancel();
+            _cts?.Cancel();
 
-            // Stop can run before Start has created the list, in which case only the token is
-            // cancelled.
+            // Stop can run before Start has created the token and the list, in which case it does
+            // nothing.
             if(_Queues != null)
             { 
                 _Queues.ForEach(q => q.Stop());
@@ -78,8 +78,9 @@ namespace MongoPerfTest
             foreach(MongoQueue q in _Queues)
             {
                 // The returned task is not awaited, so every queue's loop starts and runs
-                // concurrently and Start returns once each loop reaches its first await.
-                QueueMessages(q);
+                // concurrently and Start returns once each loop reaches its first await. A loop that
+                // fails prints its error.
+                QueueMessages(q).ContinueWith(t => Console.WriteLine(t.Exception), TaskContinuationOptions.OnlyOnFaulted);
             }
         }
 

@@ -27,6 +27,7 @@ namespace Backend.Tests.PerfTest
         public async Task MongoTesterFillsEachQueueWithQueuedCopiesOfTheSampleUntilStopped()
         {
             var tester = new MongoTester();
+            tester.Stop();
             await Task.Run(() => tester.Start());
             var queues = ((List<MongoQueue>)Field(tester, "_Queues")).ToList();
             await Task.Delay(1000);
